@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CodeurProjectWatcher.Wpf
+{
+    public partial class App : Application
+    {
+    }
+}
