@@ -18,6 +18,7 @@ public sealed class RssWatcherService:IDisposable
  private static readonly TimeSpan PollInterval=TimeSpan.FromSeconds(60);
  private static readonly TimeSpan StartupLookback=TimeSpan.FromMinutes(15);
  private readonly HttpClient _httpClient;
+ private readonly string _rssUrl;
  /// <summary>
  /// Keys are compared case-insensitively, so a GUID or URL differing only in case counts as already
  /// seen.
@@ -29,8 +30,9 @@ public sealed class RssWatcherService:IDisposable
  public event Action<string>? StatusChanged;
  public event Action<Exception>? ErrorOccurred;
  public DateTime?LastSuccessfulCheckAt{get;private set;}
- public RssWatcherService()
+ public RssWatcherService(string rssUrl=RssUrl)
  {
+  _rssUrl=rssUrl;
   _httpClient=new HttpClient { Timeout=TimeSpan.FromSeconds(30)};
   _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("CodeurProjectWatcher/1.0");
  }
@@ -62,7 +64,7 @@ public sealed class RssWatcherService:IDisposable
   {
    try
    {
-    string xml=await _httpClient.GetStringAsync(RssUrl,cancellationToken);
+    string xml=await _httpClient.GetStringAsync(_rssUrl,cancellationToken);
     List<CodeurRssItem>items=CodeurRssParser.Parse(xml);
     CodeurRssItem?latest=items.OrderByDescending(item=>item.PublishedAt).FirstOrDefault();
     if(latest is not null)StatusChanged?.Invoke($"RSS actif — {DateTime.Now:HH:mm:ss} — dernier GUID {latest.ExternalId}");
