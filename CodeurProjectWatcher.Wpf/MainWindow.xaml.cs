@@ -1360,7 +1360,7 @@ public partial class MainWindow : System.Windows.Window
             ProjectScoringService.Analyze(
                 _currentProject,
                 _freelanceProfile,
-                forceAnalysis: true);
+                ignoreTechnicalThreshold: true);
 
         DisplayAnalysis(analysis);
         BtnForceAnalysis.IsEnabled = false;
