@@ -9,14 +9,16 @@ internal static class TestSetup
 {
     /// <summary>
     /// Points the application data folder at a fresh temporary folder before any store is touched,
-    /// so no test writes into the real profile folder of whoever runs them.
+    /// so no test writes into the real profile folder of whoever runs them. Windows ignores the
+    /// variable, so the tests refuse to run there.
     /// </summary>
     [ModuleInitializer]
     internal static void UseTemporaryProfileFolder()
     {
-        var folder = Directory.CreateTempSubdirectory("cpw-tests-").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-        Environment.SetEnvironmentVariable("APPDATA", folder);
+        if (OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("The tests run on Linux, where the profile folder can be redirected.");
+
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("cpw-tests-").FullName);
     }
 
     public static string DataFolder =>
