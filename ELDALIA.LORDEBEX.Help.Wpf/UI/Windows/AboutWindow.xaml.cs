@@ -114,13 +114,20 @@ public partial class AboutWindow : Window
         if (string.IsNullOrWhiteSpace(target))
             return;
 
-        ProcessStartInfo startInfo = new()
+        try
         {
-            FileName = target,
-            UseShellExecute = true
-        };
+            ProcessStartInfo startInfo = new()
+            {
+                FileName = target,
+                UseShellExecute = true
+            };
 
-        Process.Start(startInfo);
+            Process.Start(startInfo);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(exception.ToString(), "Erreur ouverture URL", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void BtnOk_Click(object sender, RoutedEventArgs e)
