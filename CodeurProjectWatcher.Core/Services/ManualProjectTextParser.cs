@@ -82,7 +82,7 @@ public static class ManualProjectTextParser
 
         var descriptionLines = new List<string>();
 
-        foreach (var line in lines)
+        foreach (var line in lines.SkipWhile(string.IsNullOrWhiteSpace))
         {
             // The description is everything above the first metadata line; text after it is
             // dropped, so pasting metadata at the top yields an empty description.

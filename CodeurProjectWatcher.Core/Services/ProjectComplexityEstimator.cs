@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using CodeurProjectWatcher.Core.Models;
 
 namespace CodeurProjectWatcher.Core.Services;
@@ -250,8 +251,6 @@ public static class ProjectComplexityEstimator
         // Plusieurs plateformes
         var hasAndroid = ContainsAny(text, "android");
 
-        // Plain substring matching: "ios" also matches inside longer words, so this bonus can fire
-        // on unrelated text.
         var hasIos = ContainsAny(text, "ios", "iphone", "ipad");
 
         if (hasAndroid && hasIos)
@@ -442,14 +441,15 @@ public static class ProjectComplexityEstimator
 
     /// <summary>
     /// Keywords are normalized like the text so callers may pass accented or capitalized forms.
+    /// A keyword matches only at the start of a word, so "api" is not found in "rapide".
     /// </summary>
     private static bool ContainsAny(
         string text,
         params string[] values)
     {
-        return values.Any(value => text.Contains(
-            NormalizeText(value),
-            StringComparison.Ordinal));
+        return values.Any(value => Regex.IsMatch(
+            text,
+            @"(?<!\w)" + Regex.Escape(NormalizeText(value))));
     }
 
     private static string NormalizeText(

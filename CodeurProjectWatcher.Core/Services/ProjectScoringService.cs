@@ -287,8 +287,8 @@ public static class ProjectScoringService
         analysis.MinimumBudget = minimumBudget;
         analysis.MaximumBudget = maximumBudget;
 
-        // Counts distinct signals found, not occurrences; signals are matched raw against the
-        // normalized text, so they must be lowercase and accent-free.
+        // Counts distinct signals found, not occurrences; signals are matched raw at the start of a
+        // word of the normalized text, so they must be lowercase and accent-free.
         var complexityIndex = new[]
         {
             "ios", "android", "backend", "back-office", "back office",
@@ -298,7 +298,7 @@ public static class ProjectScoringService
             "offres d'emploi", "statistiques", "plusieurs milliers",
             "dizaines de milliers", "mise en ligne", "sauvegarde", "api",
             "messagerie"
-        }.Count(signal => text.Contains(signal, StringComparison.Ordinal));
+        }.Count(signal => Regex.IsMatch(text, @"(?<!\w)" + Regex.Escape(signal)));
 
         analysis.ComplexityIndex = complexityIndex;
 
@@ -525,7 +525,7 @@ public static class ProjectScoringService
 
         var rangeMatch = Regex.Match(
             normalized,
-            @"([\d\s]+)\s*(?:à|-)\s*([\d\s]+)",
+            @"(\d[\d\s]*)\s*(?:à|-)\s*(\d[\d\s]*)",
             RegexOptions.IgnoreCase);
 
         if (rangeMatch.Success)
@@ -537,7 +537,7 @@ public static class ProjectScoringService
 
         var singleMatch = Regex.Match(
             normalized,
-            @"([\d\s]+)");
+            @"(\d[\d\s]*)");
 
         if (singleMatch.Success)
         {

@@ -66,6 +66,7 @@ public sealed class RssWatcherService:IDisposable
    {
     string xml=await _httpClient.GetStringAsync(_rssUrl,cancellationToken);
     List<CodeurRssItem>items=CodeurRssParser.Parse(xml);
+    LastSuccessfulCheckAt=DateTime.Now;
     CodeurRssItem?latest=items.OrderByDescending(item=>item.PublishedAt).FirstOrDefault();
     if(latest is not null)StatusChanged?.Invoke($"RSS actif — {DateTime.Now:HH:mm:ss} — dernier GUID {latest.ExternalId}");
 
@@ -79,7 +80,7 @@ public sealed class RssWatcherService:IDisposable
      foreach(CodeurRssItem item in items.OrderBy(item=>item.PublishedAt??DateTime.MinValue))
      {
       string key=GetItemKey(item);
-      if(string.IsNullOrWhiteSpace(key))continue;
+      if(string.IsNullOrWhiteSpace(key) || _knownItems.Contains(key))continue;
       // Items without a date are never treated as old, so on startup they are always sent.
       if(item.PublishedAt is not null&&item.PublishedAt<startupBoundary)
       {

@@ -129,6 +129,19 @@ public class ScoringTests
         Assert.Contains($"{proposal.DeliveryDays} jours estimés", proposal.DelayReason);
     }
 
+    [Theory]
+    [InlineData("Budget maximum 800 €")]
+    [InlineData("Prix à voir, 800 €")]
+    public async Task SingleAmountAfterWordsIsReadAsTheBudget(string budget)
+    {
+        var profile = await FreelanceProfileService.ResetToDefaultAsync();
+
+        var analysis = ProjectScoringService.Analyze(Listing("Application WPF", "Application C# WPF.", budget), profile);
+
+        Assert.Equal(800, analysis.MinimumBudget);
+        Assert.Equal(800, analysis.MaximumBudget);
+    }
+
     [Fact]
     public void ProposalWithoutCommercialAnalysisNeedsManualReview()
     {
@@ -167,5 +180,23 @@ public class ScoringTests
         Assert.Equal(15, software.EstimatedDays);
         Assert.Equal(3, software.FirstResultDays);
         Assert.Equal("Importante", software.Level);
+    }
+
+    [Fact]
+    public void ShortSignalsMatchWordsNotPartsOfWords()
+    {
+        var reasons = ProjectComplexityEstimator.Estimate(Listing(
+            "Suivi des achats",
+            "Livraison rapide des scénarios de suivi des achats.")).Reasons;
+
+        Assert.DoesNotContain("Intégration d'une API ou d'un service externe.", reasons);
+        Assert.DoesNotContain("Fonction de messagerie.", reasons);
+        Assert.DoesNotContain("Développement d'une application mobile.", reasons);
+
+        reasons = ProjectComplexityEstimator.Estimate(Listing("Chat", "Une API et un chat sur iOS.")).Reasons;
+
+        Assert.Contains("Intégration d'une API ou d'un service externe.", reasons);
+        Assert.Contains("Fonction de messagerie.", reasons);
+        Assert.Contains("Développement d'une application mobile.", reasons);
     }
 }
