@@ -214,12 +214,13 @@ public partial class MainWindow : System.Windows.Window
             return false;
         }
 
-        // Without stored credentials the login dialog is shown. Its result becomes this method's
-        // result, so the caller does not prompt a second time.
+        // Without stored credentials the login dialog is shown here, and true is returned whatever
+        // its result, so the caller does not prompt a second time.
         if (!CredentialService.TryLoad(profile.CredentialTarget, out string loadedEmail, out string password))
         {
             SetMonitoringStatus(false, "Identifiants non mémorisés");
-            return await PromptAndStartMonitoringAsync();
+            await PromptAndStartMonitoringAsync();
+            return true;
         }
 
         // The e-mail stored with the credentials takes priority; the profile e-mail is only a
@@ -287,17 +288,14 @@ public partial class MainWindow : System.Windows.Window
 
         DisplayAnalysis(analysis);
 
-        // This state is set from the analysis but then overwritten below, where the button is
-        // enabled unconditionally.
         BtnForceAnalysis.IsEnabled = !analysis.ShouldAnalyze && !project.ForceAnalysis;
         BtnRetryAi.IsEnabled = (analysis.ShouldAnalyze || project.ForceAnalysis)
                                && _freelanceProfile.AiPolicy.Enabled;
 
-        _ = GenerateSuggestedResponseAsync(project, analysis);
+        _ = GenerateSuggestedResponseAsync(project, analysis, forceAnalysis: project.ForceAnalysis);
 
         BtnOpenProject.IsEnabled = true;
         BtnIgnoreProject.IsEnabled = true;
-        BtnForceAnalysis.IsEnabled = true;
         BtnPrepareOffer.IsEnabled = true;
 
         UpdateResponseState();
@@ -868,10 +866,12 @@ public partial class MainWindow : System.Windows.Window
         }
         catch (Exception ex)
         {
-            // RSS may already have started when a later step fails, for example saving the
-            // profile. It is stopped so that no feed runs while monitoring is shown as inactive.
+            // The mail watcher and RSS may already have started when a later step fails, for
+            // example saving the profile. They are stopped so that nothing runs while monitoring
+            // is shown as inactive.
             try
             {
+                await _watcher.StopAsync();
                 await _rssWatcher.StopAsync();
             }
             catch
@@ -1296,13 +1296,16 @@ public partial class MainWindow : System.Windows.Window
             : $"{project.Title}|{project.ReceivedAt:O}";
 
         // Déterminer si l'annonce est dupliquée avant toute mutation.
-        bool alreadyInQueue = _projectQueue.Any(queuedProject =>
+        // Listings without a URL are never taken for one another.
+        bool alreadyInQueue = !string.IsNullOrWhiteSpace(project.Url)
+            && _projectQueue.Any(queuedProject =>
             string.Equals(
                 queuedProject.Url,
                 project.Url,
                 StringComparison.OrdinalIgnoreCase));
 
         bool currentProjectMatches = _currentProject is not null
+            && !string.IsNullOrWhiteSpace(project.Url)
             && string.Equals(
                 _currentProject.Url,
                 project.Url,
@@ -1372,7 +1375,7 @@ public partial class MainWindow : System.Windows.Window
             forceAnalysis: true);
     }    
 
-    private void BtnProfileDashboard_Click(
+    private async void BtnProfileDashboard_Click(
     object sender,
     RoutedEventArgs e)
     {
@@ -1381,11 +1384,17 @@ public partial class MainWindow : System.Windows.Window
             return;
         }
 
-        if (new ProfileDashboardWindow(_freelanceProfile)
-            {
-                Owner = this
-            }.ShowDialog() == true
-            && _currentProject is not null)
+        bool? saved = new ProfileDashboardWindow(_freelanceProfile)
+        {
+            Owner = this
+        }.ShowDialog();
+
+        // A cancelled dialog may have left edits in the shared profile, so the saved one is reloaded.
+        if (saved != true)
+        {
+            _freelanceProfile = await FreelanceProfileService.LoadAsync();
+        }
+        else if (_currentProject is not null)
         {
             // The profile may have changed, so the current project is rescored and its draft
             // regenerated.

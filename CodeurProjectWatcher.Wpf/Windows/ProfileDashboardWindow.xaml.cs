@@ -630,7 +630,7 @@ public partial class ProfileDashboardWindow : Window
 
     /// <summary>
     /// Closes the dialog with a false result. Values already written to _profile by an earlier
-    /// failed save attempt stay in that object.
+    /// failed save attempt stay in that object; the caller then reloads the saved profile.
     /// </summary>
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
