@@ -164,7 +164,7 @@ public static class CodeurAuthenticatedPageParser
     /// Finds a row whose first direct span equals the label and returns its second span's text, or
     /// empty when none matches.
     /// </summary>
-    private static string FindValueByLabel(
+    internal static string FindValueByLabel(
         HtmlDocument document,
         string label)
     {
@@ -205,7 +205,7 @@ public static class CodeurAuthenticatedPageParser
         return string.Empty;
     }
 
-    private static string CleanText(string text)
+    internal static string CleanText(string text)
     {
         if (string.IsNullOrWhiteSpace(text))
         {

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 
 namespace CodeurProjectWatcher.Core.Services;
@@ -26,11 +25,11 @@ public static class CodeurProjectPageParser
             ?.ToList()
             ?? [];
 
-        info.Budget = FindValueByLabel(rows, "Budget indicatif");
+        info.Budget = CodeurAuthenticatedPageParser.FindValueByLabel(document, "Budget indicatif");
 
         // The date is written as on the page ("3 mars 2024 à 9h05"), which the pasted-text parser
         // already reads from a "Publication :" line.
-        var publication = FindValueByLabel(rows, "Publication");
+        var publication = CodeurAuthenticatedPageParser.FindValueByLabel(document, "Publication");
 
         if (!string.IsNullOrWhiteSpace(publication))
         {
@@ -45,7 +44,7 @@ public static class CodeurProjectPageParser
             return info;
         }
 
-        info.Title = CleanText(heading.InnerText);
+        info.Title = CodeurAuthenticatedPageParser.CleanText(heading.InnerText);
 
         // Only paragraphs of the same main block as the title count, so header and footer text
         // never reaches the description; paragraphs inside label rows are metadata.
@@ -54,7 +53,7 @@ public static class CodeurProjectPageParser
         var paragraphs = heading.SelectNodes("following::p")
             ?.Where(p => main is null || p.Ancestors("main").Contains(main))
             .Where(p => !p.Ancestors("div").Any(rows.Contains))
-            .Select(p => CleanText(p.InnerText))
+            .Select(p => CodeurAuthenticatedPageParser.CleanText(p.InnerText))
             .Where(text => !string.IsNullOrWhiteSpace(text))
             ?? [];
 
@@ -63,32 +62,5 @@ public static class CodeurProjectPageParser
             paragraphs);
 
         return info;
-    }
-
-    private static string FindValueByLabel(
-        List<HtmlNode> rows,
-        string label)
-    {
-        foreach (var row in rows)
-        {
-            var spans = row.SelectNodes("./span");
-
-            if (spans is not null
-                && spans.Count >= 2
-                && CleanText(spans[0].InnerText).Equals(label, StringComparison.OrdinalIgnoreCase))
-            {
-                return CleanText(spans[1].InnerText);
-            }
-        }
-
-        return string.Empty;
-    }
-
-    private static string CleanText(string text)
-    {
-        return Regex.Replace(
-            HtmlEntity.DeEntitize(text).Replace('\u00A0', ' '),
-            @"\s+",
-            " ").Trim();
     }
 }
