@@ -56,7 +56,7 @@ public static class FreelanceProfileService
         if(string.IsNullOrWhiteSpace(resourceName))
             throw new InvalidOperationException("Le profil par défaut embarqué freelance-profile.default.json est introuvable.");
 
-        using System.IO.Stream stream=assembly.GetManifestResourceStream(resourceName)??throw new InvalidOperationException("Impossible d'ouvrir la ressource embarquée freelance-profile.default.json.");
+        using Stream stream=assembly.GetManifestResourceStream(resourceName)??throw new InvalidOperationException("Impossible d'ouvrir la ressource embarquée freelance-profile.default.json.");
         using var reader=new StreamReader(stream);
         return JsonSerializer.Deserialize<FreelanceProfile>(reader.ReadToEnd())??throw new InvalidOperationException("Le profil par défaut embarqué est invalide.");
     }

@@ -156,12 +156,10 @@ public static class ApplicationProposalService
     private static string BuildDelayReason(
         ProjectComplexityEstimate complexity)
     {
-        var reason =
+        return
             $"Charge {complexity.WorkloadScore} " +
             $"({complexity.Level}) : {complexity.EstimatedDays} jours estimés, " +
             $"premier résultat sous {complexity.FirstResultDays} jour(s).";
-
-        return reason;
     }
 
     private static string FormatBudget(

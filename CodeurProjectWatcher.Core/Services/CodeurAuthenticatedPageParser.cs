@@ -78,9 +78,9 @@ public static class CodeurAuthenticatedPageParser
                     return false;
                 }
 
-                var href2 = href[2..];
+                var alias = href[2..];
 
-                return href2.Equals(text,
+                return alias.Equals(text,
                     StringComparison.OrdinalIgnoreCase);
             });
 
