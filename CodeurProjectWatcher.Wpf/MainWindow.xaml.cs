@@ -363,8 +363,7 @@ public partial class MainWindow : System.Windows.Window
                         _freelanceProfile,
                         apiKey);
 
-            var requestedProject = project;
-            ApplicationProposal proposal =	
+            ApplicationProposal proposal =
                 ApplicationProposalService.Build(
                 project,
                 analysis);
@@ -383,7 +382,7 @@ public partial class MainWindow : System.Windows.Window
             // to the next one or inject another. The draft is written only if the project that
             // started the request is still the one on screen; otherwise it would overwrite the
             // reply of a different listing.
-            if (!ReferenceEquals(_currentProject, requestedProject))
+            if (!ReferenceEquals(_currentProject, project))
             {
                 return;
             }
@@ -1153,7 +1152,7 @@ public partial class MainWindow : System.Windows.Window
                 Close();
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
     }
@@ -1414,7 +1413,7 @@ public partial class MainWindow : System.Windows.Window
             string xml = await client.GetStringAsync(
                 "https://www.codeur.com/projects?c=developpement&format=rss");
 
-            var items = CodeurProjectWatcher.Core.Services.CodeurRssParser.Parse(xml);
+            var items = CodeurRssParser.Parse(xml);
 
             if (items.Count == 0)
             {
@@ -1437,11 +1436,11 @@ public partial class MainWindow : System.Windows.Window
             string projectPageHtml = await client.GetStringAsync(latest.Url);
 
             var pageInfo =
-                CodeurProjectWatcher.Core.Services.CodeurProjectPageParser.Parse(
+                CodeurProjectPageParser.Parse(
                     projectPageHtml);
 
-            CodeurProjectWatcher.Core.Models.CodeurProject project =
-                new CodeurProjectWatcher.Core.Models.CodeurProject
+            CodeurProject project =
+                new CodeurProject
                 {
                     Title = !string.IsNullOrWhiteSpace(pageInfo.Title) ? pageInfo.Title : latest.Title,
                     Url = latest.Url,
@@ -1536,7 +1535,7 @@ public partial class MainWindow : System.Windows.Window
         System.Windows.RoutedEventArgs e)
     {
         var profile =
-            await CodeurProjectWatcher.Core.Configuration.FreelanceProfileService.LoadAsync();
+            await FreelanceProfileService.LoadAsync();
 
         if (!CredentialService.TryLoad(
                 profile.AiPolicy.CredentialTarget,
