@@ -24,8 +24,8 @@ public partial class AboutWindow : Window
         InitializeComponent();
 
         ThemeManager.ApplyTheme(this);
-        ApplyStatusImage();
-        About(profile);
+        ApplyProductLogo();
+        LoadProductInfo(profile);
     }
 
     private static ImageSource? ConvertToImageSource(System.Drawing.Image? image)
@@ -47,7 +47,7 @@ public partial class AboutWindow : Window
         return bitmap;
     }
 
-    private void ApplyStatusImage()
+    private void ApplyProductLogo()
     {
         borderProductLogo.Background = Brushes.Transparent;
         borderProductLogo.BorderThickness = new Thickness(0);
@@ -56,7 +56,7 @@ public partial class AboutWindow : Window
         imgProductLogo.Source = ConvertToImageSource(Properties.Resources.pb_lordebex_logo);
     }
 
-    private void About(ApplicationInfoProfile profile)
+    private void LoadProductInfo(ApplicationInfoProfile profile)
     {
         LblTitle.Content = $"À propos de {profile.Product.ProductName}";
         TxtProductName.Content = string.IsNullOrWhiteSpace(profile.Product.ProductName) ? "_" : profile.Product.ProductName;
