@@ -75,18 +75,7 @@ public sealed class MailWatcherService
         LastProcessedUid = lastProcessedUid;
 
         var cancellation = new CancellationTokenSource();
-        var client = await ConnectAsync(cancellation.Token);
-
-        try
-        {
-            await SynchronizeAsync(client, cancellation.Token);
-        }
-        catch
-        {
-            client.Dispose();
-            cancellation.Dispose();
-            throw;
-        }
+        var (client, _) = await ConnectAndSynchronizeAsync(cancellation.Token);
 
         // A watcher that gave up after failed reconnections leaves its token behind.
         _cancellation?.Dispose();
@@ -117,7 +106,11 @@ public sealed class MailWatcherService
         StatusChanged?.Invoke("Surveillance arrêtée");
     }
 
-    private async Task<ImapClient> ConnectAsync(CancellationToken cancellationToken)
+    /// <summary>
+    /// Returns the connection with the number of mails handed on while catching up; a failure at any
+    /// step disposes the connection and is thrown.
+    /// </summary>
+    private async Task<(ImapClient Client, int Received)> ConnectAndSynchronizeAsync(CancellationToken cancellationToken)
     {
         var client = new ImapClient();
 
@@ -126,7 +119,7 @@ public sealed class MailWatcherService
             await client.ConnectAsync(Host, Port, SecureSocketOptions.Auto, cancellationToken);
             await client.AuthenticateAsync(_email, _password, cancellationToken);
             await client.Inbox.OpenAsync(FolderAccess.ReadOnly, cancellationToken);
-            return client;
+            return (client, await SynchronizeAsync(client, cancellationToken));
         }
         catch
         {
@@ -316,21 +309,11 @@ public sealed class MailWatcherService
             {
                 await Task.Delay(ReconnectDelays[attempt], cancellationToken);
 
-                var client = await ConnectAsync(cancellationToken);
+                var (client, received) = await ConnectAndSynchronizeAsync(cancellationToken);
 
-                try
+                if (received > 0)
                 {
-                    var received = await SynchronizeAsync(client, cancellationToken);
-
-                    if (received > 0)
-                    {
-                        StatusChanged?.Invoke($"{received} messages reçus pendant la coupure");
-                    }
-                }
-                catch
-                {
-                    client.Dispose();
-                    throw;
+                    StatusChanged?.Invoke($"{received} messages reçus pendant la coupure");
                 }
 
                 StatusChanged?.Invoke("Surveillance rétablie");
