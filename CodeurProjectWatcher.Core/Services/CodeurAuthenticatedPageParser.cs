@@ -10,6 +10,12 @@ namespace CodeurProjectWatcher.Core.Services;
 /// </summary>
 public static class CodeurAuthenticatedPageParser
 {
+    /// <summary>
+    /// The label/value rows of a project page, read here and by CodeurProjectPageParser.
+    /// </summary>
+    internal const string LabelRowsXPath =
+        "//div[contains(@class,'justify-between') and contains(@class,'p-3')]";
+
     public static CodeurAuthenticatedProjectInfo Parse(string html)
     {
         var info = new CodeurAuthenticatedProjectInfo();
@@ -170,7 +176,7 @@ public static class CodeurAuthenticatedPageParser
     {
         var rows = document.DocumentNode
             .SelectNodes(
-                "//div[contains(@class,'justify-between') and contains(@class,'p-3')]");
+                LabelRowsXPath);
 
         if (rows is null)
         {

@@ -21,7 +21,7 @@ public static class CodeurProjectPageParser
         document.LoadHtml(html);
 
         var rows = document.DocumentNode
-            .SelectNodes("//div[contains(@class,'justify-between') and contains(@class,'p-3')]")
+            .SelectNodes(CodeurAuthenticatedPageParser.LabelRowsXPath)
             ?.ToList()
             ?? [];
 
